@@ -59,11 +59,12 @@ public sealed class JobTests : IDisposable
     {
         string root = Path.Combine(temporary, "install");
         string folder = Path.Combine(root, place);
-        Directory.CreateDirectory(Path.Combine(folder, "commerce_server"));
+        Directory.CreateDirectory(folder);
         File.Copy(Path.Combine(Built, "MackTier.exe"), Path.Combine(root, "MackTier.exe"));
         if (game) File.Copy(Path.Combine(Built, "MackTierGame.exe"), Path.Combine(folder, "MackTierGame.exe"));
         if (shop)
         {
+            Directory.CreateDirectory(Path.Combine(folder, "commerce_server"));
             foreach (string file in Directory.GetFiles(Path.Combine(Stubs, "commerce_server"), "*.py"))
                 File.Copy(file, Path.Combine(folder, "commerce_server", Path.GetFileName(file)));
         }
