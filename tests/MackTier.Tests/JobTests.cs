@@ -55,13 +55,13 @@ public sealed class JobTests : IDisposable
     /// The install folder: MackTier.exe at its top, the game and commerce_server in place, the top
     /// or a subfolder of it.
     /// </summary>
-    string Layout(bool game = true, bool shop = true, string place = "")
+    string Layout(bool shop = true, string place = "")
     {
         string root = Path.Combine(temporary, "install");
         string folder = Path.Combine(root, place);
         Directory.CreateDirectory(folder);
         File.Copy(Path.Combine(Built, "MackTier.exe"), Path.Combine(root, "MackTier.exe"));
-        if (game) File.Copy(Path.Combine(Built, "MackTierGame.exe"), Path.Combine(folder, "MackTierGame.exe"));
+        File.Copy(Path.Combine(Built, "MackTierGame.exe"), Path.Combine(folder, "MackTierGame.exe"));
         if (shop)
         {
             Directory.CreateDirectory(Path.Combine(folder, "commerce_server"));
