@@ -36,13 +36,12 @@ public sealed class JobTests : IDisposable
         throw new DirectoryNotFoundException("stubs");
     }
 
-    static string Tool(string file, string arguments, string directory = null, string token = null)
+    static string Tool(string file, string arguments)
     {
         ProcessStartInfo start = new ProcessStartInfo(file, arguments)
         {
-            UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = directory ?? Built
+            UseShellExecute = false, RedirectStandardOutput = true
         };
-        if (token != null) start.EnvironmentVariables["MACK_TIER_SHOP_TOKEN"] = token;
         using (Process process = Process.Start(start))
         {
             string output = process.StandardOutput.ReadToEnd();
