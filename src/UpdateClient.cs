@@ -204,14 +204,7 @@ internal static class UpdateClient {
         using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
             // Keeps the imported public key out of the persistent key container.
             rsa.PersistKeyInCsp = false;
-            rsa.FromXmlString("<RSAKeyValue><Modulus>trh10VU345nJcZdtyTU1" +
-                "txP3fB7mR080jz2jl7DFXYK2S21LLEHfGx5/zrZ2Rdr4TJuXQZ/y2AyM" +
-                "4fCJmwDirEhsvQb+ETjsSnfcfd7WC5Nz5HZlm5uOCNcNUYrLegn3uArr" +
-                "MQniSrnbtRx6Mopm7B7yFxnkPyYEL9sd7YqAeuAUR0smhgCEibcS37d3" +
-                "lqlaUlgo18XjlCDZAlvUiW7dPlY6x7v1M74s4xYK1N5CyCP9/eOKA163" +
-                "kNewKiqpm2e5QuOt19nwBiw1nvpQ8929+TVxXdtUy2KemtYb8CmgfGNe" +
-                "z1CM/HQvEDW7UOBD+KeXngkjnuXzOY5Na6TLlSDEMQ==</Modulus>" +
-                "<Exponent>AQAB</Exponent></RSAKeyValue>");
+            rsa.FromXmlString(UpdateConfig.PublicKeyXml);
             // VerifyData hashes the payload with SHA-256 and checks a PKCS#1 v1.5 signature; a
             // mismatch throws before any payload field is read.
             if (rsa.KeySize != 2048 || !rsa.VerifyData(payload,
@@ -236,7 +229,7 @@ internal static class UpdateClient {
         Version required = CanonicalVersion(Text(fields, "minimum_launcher"));
         // minimum_launcher may exceed neither this updater's own fixed version nor the release's
         // version; for example a release 1.0.0 with minimum_launcher 1.2.0 is rejected.
-        if (required.CompareTo(CanonicalVersion("0.9.6")) > 0 ||
+        if (required.CompareTo(CanonicalVersion(UpdateConfig.Version)) > 0 ||
             required.CompareTo(current) > 0) {
             throw new InvalidDataException();
         }
@@ -383,7 +376,7 @@ internal static class UpdateClient {
             request.Method = "GET";
             request.UseDefaultCredentials = false;
             request.Proxy = null;
-            request.UserAgent = "MackTierUpdater/0.9.6";
+            request.UserAgent = "MackTierUpdater/" + UpdateConfig.Version;
             request.Accept = accept;
             if (ShouldAuthorize(url)) {
                 request.Headers["X-GitHub-Api-Version"] = "2026-03-10";
