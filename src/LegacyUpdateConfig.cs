@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 /// Compile-time settings for the launcher's self-update; being constants, they are baked into
 /// calling assemblies, so changing one needs a rebuild of every user.
 /// </summary>
-internal static class UpdateConfig2
+internal static class LegacyUpdateConfig
 {
     internal const string Version = "0.8.0";
     internal const string Provider = "cloudflare";
